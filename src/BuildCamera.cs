@@ -319,7 +319,7 @@ namespace ValheimBuildCamera
                 _ready = false;
                 _failed = true;
                 // Any partial patches are removed, so a failed install leaves the game unmodified.
-                if (_harmony != null) _harmony.UnpatchSelf();
+                if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
                 Logger.LogError("Build Camera could not install its game hooks and remains inactive. " + error);
             }
             // Runs after both success and failure, so the report records why the hooks were
@@ -846,7 +846,7 @@ namespace ValheimBuildCamera
             ClearBuildingView.Shutdown();
             StopCamera("Plugin unloaded", false);
             ResetInput();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
             if (Instance == this) Instance = null;
         }
 
