@@ -60,6 +60,7 @@ namespace ValheimBuildCamera
         private float _yaw, _pitch, _fov, _savedFov, _savedSkyFov, _savedNearClip, _savedReach, _appliedReach;
         private float _suppressUntil, _nextRendererScan, _activeNearClip;
         private string _indicatorText;
+        private GUIStyle _indicatorStyle;
 
         [HarmonyPatch(typeof(Player), "Update")]
         private static class BeforePlayerUpdate
@@ -830,7 +831,23 @@ namespace ValheimBuildCamera
         {
             ClearBuildingView.Draw(Active, MenuBlocksCamera());
             if (!Active || MenuBlocksCamera()) return;
+            if (_showIndicator.Value && Event.current.type == EventType.Repaint) DrawIndicator();
             if (Event.current.type == EventType.Repaint && !_gridEnabled && !_gridMenu && _dismantlePreview != null) _dismantlePreview.DrawUI(_camera);
+        }
+
+        private void DrawIndicator()
+        {
+            if (_indicatorStyle == null) _indicatorStyle = new GUIStyle(GUI.skin.label) { fontSize = 16, alignment = TextAnchor.MiddleCenter };
+            Matrix4x4 matrix = GUI.matrix;
+            try
+            {
+                // Scaled for a 1080-pixel-tall screen like the clear-view button, and drawn just
+                // above it.
+                float scale = Mathf.Max(0.65f, Screen.height / 1080f);
+                GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1));
+                GUI.Label(new Rect((Screen.width / scale - 440f) * 0.5f, 40f, 440f, 30f), _indicatorText, _indicatorStyle);
+            }
+            finally { GUI.matrix = matrix; }
         }
 
         private void RefreshIndicatorText()
