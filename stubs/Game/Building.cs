@@ -204,7 +204,7 @@ public class Player : Humanoid
         m_placementGhost.transform.rotation = rotation;
     }
 
-    /// <summary>Another player standing within two metres of the ghost blocks it; only players
+    /// <summary>Another player standing within three metres of the ghost blocks it; only players
     /// within a few metres of this one are asked.</summary>
     public bool CheckPlacementGhostVSPlayers()
     {
@@ -212,7 +212,7 @@ public class Player : Humanoid
         m_nearby.Clear();
         Character.GetCharactersInRange(transform.position, 5f, m_nearby);
         foreach (Character character in m_nearby)
-            if (character is Player && character != this && Vector3.Distance(character.transform.position, m_placementGhost.transform.position) < 2f)
+            if (character is Player && character != this && Vector3.Distance(character.transform.position, m_placementGhost.transform.position) < 3f)
                 return true;
         return false;
     }
