@@ -148,6 +148,9 @@ namespace UnityEngine
 
         private static void Remap(Object made, Dictionary<Object, Object> map)
         {
+            if (made is LODGroup group)
+                group.SetLODs(group.GetLODs().Select(lod => new LOD(lod.screenRelativeTransitionHeight,
+                    lod.renderers.Select(r => map.TryGetValue(r, out Object copy) ? (Renderer)copy : r).ToArray())).ToArray());
             for (Type type = made.GetType(); type != null && type != typeof(Object); type = type.BaseType)
                 foreach (FieldInfo field in type.GetFields(MessageFlags | BindingFlags.DeclaredOnly))
                 {
@@ -248,7 +251,13 @@ namespace UnityEngine
         {
             foreach (Canvas canvas in Engine.AllComponents().OfType<Canvas>().Where(c => c.isActiveAndEnabled))
                 foreach (TMPro.TMP_Text text in canvas.GetComponentsInChildren<TMPro.TMP_Text>())
-                    if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text)) Texts.Add("[" + canvas.name + "] " + text.text.Replace("\n", " | "));
+                    if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
+                    {
+                        // Screen pixels from the top left, as the GUI's rects are printed.
+                        var corners = new Vector3[4];
+                        text.rectTransform.GetWorldCorners(corners);
+                        Texts.Add("[" + canvas.name + " at " + Mathf.RoundToInt(corners[0].x) + "," + Mathf.RoundToInt(Screen.height - corners[2].y) + "] " + text.text.Replace("\n", " | "));
+                    }
         }
     }
 }
