@@ -164,7 +164,7 @@ public class WearNTear : MonoBehaviour
         if (m_materialType == MaterialType.Stone) { maxSupport = 1000f; minSupport = 100f; horizontalLoss = 1f; verticalLoss = .125f; return; }
         maxSupport = 100f;
         minSupport = 10f;
-        horizontalLoss = .3f;
+        horizontalLoss = .5f;
         verticalLoss = .1f;
     }
 
