@@ -145,6 +145,8 @@ public sealed class World
         sky.GetComponent<Camera>().cullingMask = 1 << LayerMask.NameToLayer("skybox");
         world.Camera.m_skyCamera = sky.GetComponent<Camera>();
 
+        // The HUD and menus are up before the player arrives, so they update before the player does.
+        MakeHud();
         Player player = world.Player = MakePlayer("Player", Vector3.zero);
         Player.m_localPlayer = player;
         Child(player.gameObject, "Torch light", new Vector3(.3f, 1.2f, .3f), typeof(Light));
@@ -173,8 +175,6 @@ public sealed class World
         environment.m_environments.Add(new EnvSetup { m_name = "Clear", m_fogDensityDay = .001f, m_fogDensityNight = .006f, m_fogDensityMorning = .004f, m_fogDensityEvening = .004f, m_rainCloudAlpha = .1f });
         environment.m_environments.Add(new EnvSetup { m_name = "Misty", m_fogDensityDay = .04f, m_fogDensityNight = .06f, m_fogDensityMorning = .05f, m_fogDensityEvening = .05f, m_rainCloudAlpha = .6f, m_psystems = new[] { mist } });
         environment.m_currentEnvironment = "Misty";
-
-        MakeHud();
         return world;
     }
 
