@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 using ValheimBuildCamera;
@@ -35,6 +37,29 @@ namespace Tests
                 "DistantFogEmitter.Update", "HotkeyBar.Update", "Menu.Update", "InventoryGui.Show", "Piece.DropResources", "WearNTear.UpdateWear",
                 "WearNTear.ApplyDamage", "BuildCamera.StopCamera" })
                 Assert.Contains(method, patched);
+        }
+
+        private static IEnumerable<CodeInstruction> ShorterRay(IEnumerable<CodeInstruction> code)
+        {
+            return code.Select(i => i.opcode == OpCodes.Ldc_R4 && (float)i.operand == 50f ? new CodeInstruction(OpCodes.Ldc_R4, 40f) : i);
+        }
+
+        [Fact]
+        public void AGameMethodOfAnotherShapeLeavesThePluginInactiveAndUnpatched()
+        {
+            // Another mod has already changed the copy ray, so the plugin's transpiler cannot find
+            // the 50 m argument it requires.
+            var other = new Harmony("tests.another-mod");
+            other.Patch(AccessTools.Method(typeof(Player), nameof(Player.CopyPiece)), transpiler: new HarmonyMethod(typeof(LoadTests), nameof(ShorterRay)) { priority = Priority.First });
+            try
+            {
+                using var game = new Game();
+                Assert.Contains(game.Lines, line => line.StartsWith("[Error  :Valheim Build Camera] Build Camera could not install its game hooks and remains inactive."));
+                Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains(BuildCamera.PluginId));
+                Assert.Contains("Ready=False; failed=True", File.ReadAllText(Path.Combine(game.ConfigPath, "valheim.buildcamera.diagnostics.txt")));
+                Assert.DoesNotContain("Build camera ON", game.Type("F6", "wait 15"));
+            }
+            finally { other.UnpatchAll(other.Id); }
         }
 
         [Fact]
