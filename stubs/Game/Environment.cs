@@ -50,8 +50,6 @@ public class EnvMan : MonoBehaviour
             env.m_fogDensityMorning * morningInt + env.m_fogDensityEvening * eveningInt) / total;
         m_sunAngle = m_smoothDayFraction * 360f - 90f;
     }
-
-    public float GetDayFraction() { return m_smoothDayFraction; }
 }
 
 public class ParticleMist : MonoBehaviour

@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         public static Event current { get; internal set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
-        public Vector2 mousePosition { get; set; }
     }
 
     public sealed class GUIContent

@@ -8,13 +8,11 @@ namespace UnityEngine.InputSystem
     public sealed class ButtonControl
     {
         public bool isPressed { get; set; }
-        public bool wasPressedThisFrame { get; internal set; }
     }
 
     public sealed class StickControl
     {
         public Vector2 value { get; set; }
-        public Vector2 ReadValue() { return value; }
     }
 
     public sealed class DpadControl
@@ -38,8 +36,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonWest { get; } = new ButtonControl();
         public ButtonControl leftTrigger { get; } = new ButtonControl();
         public ButtonControl rightTrigger { get; } = new ButtonControl();
-        public ButtonControl startButton { get; } = new ButtonControl();
-        public ButtonControl selectButton { get; } = new ButtonControl();
         public DpadControl dpad { get; } = new DpadControl();
         public StickControl leftStick { get; } = new StickControl();
         public StickControl rightStick { get; } = new StickControl();
@@ -61,7 +57,6 @@ namespace UnityEngine.InputSystem
             foreach (string path in AllButtons)
             {
                 ButtonControl button = Button(path);
-                button.wasPressedThisFrame = held.Contains(button) && !button.isPressed;
                 button.isPressed = held.Contains(button);
             }
         }
@@ -75,7 +70,7 @@ namespace UnityEngine.InputSystem
         private static readonly string[] AllButtons =
         {
             "leftStickButton", "rightStickButton", "leftShoulder", "rightShoulder", "buttonNorth", "buttonSouth",
-            "buttonEast", "buttonWest", "leftTrigger", "rightTrigger", "startButton", "selectButton",
+            "buttonEast", "buttonWest", "leftTrigger", "rightTrigger",
             "dpad.up", "dpad.down", "dpad.left", "dpad.right"
         };
     }

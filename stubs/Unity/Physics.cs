@@ -46,15 +46,8 @@ namespace UnityEngine
         public Transform transform { get { return collider ? collider.transform : null; } }
     }
 
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    }
-
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
     }
 
     public abstract class Collider : Component
@@ -121,8 +114,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction triggers)
         {
             return Engine.AllComponents().OfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy &&
@@ -151,11 +142,6 @@ namespace UnityEngine
                 hitInfo = new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = collider };
             }
             return found;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
         }
 
         // Slab test against an axis-aligned box; a ray starting inside reports distance 0.

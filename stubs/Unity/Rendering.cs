@@ -30,11 +30,8 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 65f;
         public float nearClipPlane { get; set; } = .3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
-        public int pixelWidth { get { return Screen.width; } }
-        public int pixelHeight { get { return Screen.height; } }
 
         internal static void RaisePreCull(Camera camera) { onPreCull?.Invoke(camera); }
         internal static void RaisePostRender(Camera camera) { onPostRender?.Invoke(camera); }
@@ -80,10 +77,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get { return _values.TryGetValue("_Color", out object value) ? (Color)value : Color.white; } set { _values["_Color"] = value; } }
         public void SetInt(string property, int value) { _values[property] = value; }
-        public void SetFloat(string property, float value) { _values[property] = value; }
         public void SetColor(string property, Color value) { _values[property] = value; }
         public void SetVector(string property, Vector4 value) { _values[property] = value; }
-        public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
         public bool SetPass(int pass) { return shader; }
 
@@ -100,8 +95,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public void SetVector(string property, Vector4 value) { _values[property] = value; }
-        public void SetColor(string property, Color value) { _values[property] = value; }
-        public void Clear() { _values.Clear(); }
         internal void CopyFrom(MaterialPropertyBlock other) { _values.Clear(); foreach (var pair in other._values) _values[pair.Key] = pair.Value; }
     }
 
@@ -112,7 +105,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
-        public int vertexCount { get { return _vertices.Count; } }
         public int IndexCount { get { return _indexCount; } }
 
         public void Clear() { _vertices.Clear(); _indexCount = 0; bounds = default(Bounds); }
@@ -134,7 +126,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -147,7 +138,6 @@ namespace UnityEngine
         public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public void GetSharedMaterials(List<Material> materials) { materials.Clear(); materials.AddRange(sharedMaterials); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.CopyFrom(_block); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { _block.CopyFrom(properties); }
 
         public virtual Bounds bounds
         {

@@ -77,13 +77,11 @@ namespace UnityEngine
 
         public static Vector2 mouseDelta { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static Vector3 mousePosition { get; set; } = new Vector3(960, 540, 0);
 
         /// <summary>Host side: the keys held during the next frame, and the mouse moved in it.</summary>
         public static void SetHeld(IEnumerable<KeyCode> keys) { Next.Clear(); Next.UnionWith(keys); }
         public static void MoveMouse(Vector2 delta) { _nextMouse = delta; }
         public static void Scroll(float delta) { _nextScroll = new Vector2(0, delta); }
-        public static event Action KeyboardUsed;
 
         internal static void BeginFrame()
         {
@@ -92,7 +90,6 @@ namespace UnityEngine
             mouseDelta = _nextMouse;
             mouseScrollDelta = _nextScroll;
             _nextMouse = _nextScroll = Vector2.zero;
-            if (_held.Count > 0 || mouseDelta != Vector2.zero || mouseScrollDelta != Vector2.zero) KeyboardUsed?.Invoke();
         }
 
         internal static void Clear() { Next.Clear(); _held.Clear(); _previous.Clear(); _nextMouse = _nextScroll = Vector2.zero; mouseDelta = mouseScrollDelta = Vector2.zero; }
@@ -100,8 +97,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) { return _held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return _held.Contains(key) && !_previous.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { return !_held.Contains(key) && _previous.Contains(key); }
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
         public static bool anyKey { get { return _held.Count > 0; } }
     }
 }

@@ -49,7 +49,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) { _listeners.Add(call); }
-        public void RemoveAllListeners() { _listeners.Clear(); }
         public void Invoke() { foreach (Action call in _listeners.ToArray()) call(); }
     }
 }
