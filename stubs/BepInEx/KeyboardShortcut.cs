@@ -31,12 +31,6 @@ namespace BepInEx.Configuration
             return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
         }
 
-        /// <summary>True for as long as the main key and every modifier are held.</summary>
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        }
-
         public override string ToString()
         {
             return string.Join(" + ", Modifiers.Append(MainKey));
@@ -57,20 +51,6 @@ namespace BepInEx.Configuration
                 keys.Add(key);
             }
             return new KeyboardShortcut(keys[keys.Count - 1], keys.Take(keys.Count - 1).ToArray());
-        }
-
-        public override bool Equals(object other)
-        {
-            // Modifiers are compared as a set: "LeftShift + LeftAlt + F9" is "LeftAlt + LeftShift + F9".
-            return other is KeyboardShortcut shortcut && MainKey == shortcut.MainKey
-                && Modifiers.Count() == shortcut.Modifiers.Count() && !Modifiers.Except(shortcut.Modifiers).Any();
-        }
-
-        public override int GetHashCode()
-        {
-            int hash = (int)MainKey;
-            foreach (KeyCode modifier in Modifiers) hash ^= (int)modifier * 397;
-            return hash;
         }
     }
 }
