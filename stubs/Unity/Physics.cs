@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics: colliders with world bounds and plain queries over the
 // enabled colliders of active objects (rays, boxes and spheres against those bounds), and the
-// fixed table of layer names behind LayerMask.
+// fixed table of layer names behind LayerMask. Triggers are hit unless a query ignores them, as
+// the engine does by default.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -117,7 +118,7 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction triggers)
         {
             return Engine.AllComponents().OfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy &&
-                (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide));
+                (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || triggers != QueryTriggerInteraction.Ignore));
         }
 
         public static void SyncTransforms() { }
