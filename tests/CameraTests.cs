@@ -92,7 +92,8 @@ namespace Tests
         {
             using var game = new Game();
             Enter(game);
-            File.WriteAllText(game.ConfigFile, File.ReadAllText(game.ConfigFile).Replace("MoveSpeed = 6", "MoveSpeed = 99").Replace("FieldOfView = 45", "FieldOfView = 30"));
+            File.WriteAllText(game.ConfigFile, File.ReadAllText(game.ConfigFile).Replace("MoveSpeed = 6", "MoveSpeed = 99").Replace("FieldOfView = 45", "FieldOfView = 30")
+                .Replace("ShowIndicator = true", "ShowIndicator = false"));
             string said = game.Type("F10", "wait 2");
             Assert.Contains("[HUD] Build camera settings reloaded; diagnostic report saved.", said);
             Assert.False(game.Plugin.Active);
@@ -102,6 +103,7 @@ namespace Tests
             Assert.Contains("Pitch=50; FOV=45; temporary reach=50", report);
             Enter(game);
             Assert.Equal(30f, game.Camera.fieldOfView);
+            Assert.DoesNotContain("BUILD CAMERA", game.Look());
             Vector3 start = game.Camera.transform.position;
             game.Type("hold 60 Space");
             // 99 m/s was clamped to the 15 m/s ceiling.
