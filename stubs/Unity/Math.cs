@@ -636,87 +636,21 @@ namespace UnityEngine
 
     public struct Rect
     {
-        private float _x;
-        private float _y;
-        private float _width;
-        private float _height;
+        public float x, y, width, height;
 
         public Rect(float x, float y, float width, float height)
         {
-            _x = x;
-            _y = y;
-            _width = width;
-            _height = height;
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
         }
 
-        public float x
-        {
-            get { return _x; }
-            set { _x = value; }
-        }
-
-        public float y
-        {
-            get { return _y; }
-            set { _y = value; }
-        }
-
-        public float width
-        {
-            get { return _width; }
-            set { _width = value; }
-        }
-
-        public float height
-        {
-            get { return _height; }
-            set { _height = value; }
-        }
-
-        // Setting a min edge keeps the opposite edge where it was.
-        public float xMin
-        {
-            get { return _x; }
-            set
-            {
-                float oldMax = xMax;
-                _x = value;
-                _width = oldMax - _x;
-            }
-        }
-
-        public float yMin
-        {
-            get { return _y; }
-            set
-            {
-                float oldMax = yMax;
-                _y = value;
-                _height = oldMax - _y;
-            }
-        }
-
-        public float xMax
-        {
-            get { return _x + _width; }
-            set { _width = value - _x; }
-        }
-
-        public float yMax
-        {
-            get { return _y + _height; }
-            set { _height = value - _y; }
-        }
-
-        public Vector2 size
-        {
-            get { return new Vector2(_width, _height); }
-            set
-            {
-                _width = value.x;
-                _height = value.y;
-            }
-        }
+        public float xMin { get { return x; } }
+        public float yMin { get { return y; } }
+        public float xMax { get { return x + width; } }
+        public float yMax { get { return y + height; } }
+        public Vector2 size { get { return new Vector2(width, height); } }
 
         // Min edges inclusive, max edges exclusive.
         public bool Contains(Vector2 point)
