@@ -103,7 +103,7 @@ namespace UnityEngine
 
         /// <summary>Instantiate: copies a GameObject tree with its components and points the
         /// copies' references inside the tree at the copies.</summary>
-        internal static Object Clone(Object original, Vector3? position, Quaternion? rotation, Transform parent)
+        internal static Object Clone(Object original, Vector3? position, Quaternion? rotation)
         {
             GameObject source = original is Component component ? component.gameObject : original as GameObject;
             if (source == null) return original.CloneShallow();
@@ -111,7 +111,6 @@ namespace UnityEngine
             GameObject copy = CopyTree(source, map);
             foreach (Object made in map.Values.ToArray()) Remap(made, map);
             copy.name = source.name + "(Clone)";
-            if (parent != null) copy.transform.SetParent(parent, false);
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
             foreach (Component made in copy.GetComponentsInChildren<Component>(true)) Awaken(made);
