@@ -19,12 +19,12 @@ public class ZInput
     private static readonly Dictionary<string, string> Pad = new Dictionary<string, string>
     {
         { "JoyLStick", "leftStickButton" }, { "JoyRStick", "rightStickButton" }, { "JoyCrouch", "leftStickButton" },
-        { "JoyRun", "leftStickButton" }, { "JoyLBumper", "leftShoulder" }, { "JoyRBumper", "rightShoulder" },
+        { "JoyRun", "leftStickButton" }, { "JoyLBumper", "leftShoulder" },
         { "JoyButtonY", "buttonNorth" }, { "JoyInventory", "buttonNorth" }, { "JoyButtonA", "buttonSouth" },
         { "JoyJump", "buttonSouth" }, { "JoyButtonB", "buttonEast" }, { "JoyButtonX", "buttonWest" },
         { "JoyDPadLeft", "dpad.left" }, { "JoyDPadRight", "dpad.right" }, { "JoyDPadUp", "dpad.up" }, { "JoyDPadDown", "dpad.down" },
         { "JoyHotbarLeft", "dpad.left" }, { "JoyHotbarRight", "dpad.right" }, { "JoyHotbarUse", "dpad.down" },
-        { "JoyPlace", "rightTrigger" }, { "JoyAttack", "rightTrigger" }, { "JoyRemove", "leftTrigger" },
+        { "JoyPlace", "rightTrigger" }, { "JoyRemove", "leftTrigger" },
         { "JoyRotate", "rightShoulder" }
     };
     private readonly HashSet<string> _padHeld = new HashSet<string>(), _padPrevious = new HashSet<string>();
