@@ -63,9 +63,10 @@ namespace Tests
         public void SupportPreviewTellsSafeNotSafeAndBlocked()
         {
             using var game = new Game();
-            Assert.Contains("Safe", game.Type("F6", "wait 15", "mouse -10 0 1", "wait 30", "look"));
+            Assert.Contains("[label at 24,165 80x45] Safe", game.Type("F6", "wait 15", "mouse 0 -5 1", "wait 30", "look"));
+            Assert.True(game.Player.GetPlacementGhost().transform.position == new Vector3(0f, .2f, 4.5f));
             Assert.Contains("Not safe", game.Type("select wood_beam", "F7", "wait 15", "mouse 0 11 1", "wait 30", "look"));
-            Assert.Equal(new Vector3(0f, 2.4f, 7f), game.Player.GetPlacementGhost().transform.position);
+            Assert.True(game.Player.GetPlacementGhost().transform.position == new Vector3(0f, 2.4f, 7f));
         }
 
         [Fact]
