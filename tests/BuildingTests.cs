@@ -60,13 +60,16 @@ namespace Tests
         }
 
         [Fact]
-        public void SupportPreviewTellsSafeNotSafeAndBlocked()
+        public void SupportPreviewTellsSafeAndNotSafe()
         {
             using var game = new Game();
             Assert.Contains("[label at 24,165 80x45] Safe", game.Type("F6", "wait 15", "mouse 0 -5 1", "wait 30", "look"));
             Assert.True(game.Player.GetPlacementGhost().transform.position == new Vector3(0f, .2f, 4.5f));
             Assert.Contains("Not safe", game.Type("select wood_beam", "F7", "wait 15", "mouse 0 11 1", "wait 30", "look"));
             Assert.True(game.Player.GetPlacementGhost().transform.position == new Vector3(0f, 2.4f, 7f));
+
+            System.IO.File.WriteAllText(game.ConfigFile, System.IO.File.ReadAllText(game.ConfigFile).Replace("PlacementSupportPreview = true", "PlacementSupportPreview = false"));
+            Assert.DoesNotContain("safe", game.Type("F10", "wait 15", "F6", "wait 15", "mouse 0 11 1", "wait 30", "look"));
         }
 
         [Fact]
