@@ -142,7 +142,7 @@ public class Player : Humanoid
             if (scroll < 0f) m_placeRotation++;
         }
         UpdatePlacementGhost(false);
-        // A press counts for a short while, so it is kept until the tool is ready again.
+        // A press counts for a fifth of a second, so one made just before the tool is ready still places.
         if (Time.time - m_placePressedTime < .2f && Time.time - m_lastToolUseTime > m_placeDelay)
         {
             m_placePressedTime = -9999f;
