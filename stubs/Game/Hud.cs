@@ -63,7 +63,6 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
     public Button m_takeAllButton;
     private bool m_visible;
-    private Container m_currentContainer;
     private void Awake() { instance = this; }
     public static bool IsVisible() { return instance && instance.m_visible; }
 
@@ -77,11 +76,10 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
-        m_currentContainer = container;
         MessageHud.Printed(container ? "Inventory opened with " + container.name : "Inventory opened");
     }
 
-    public void Hide() { m_visible = false; m_currentContainer = null; MessageHud.Printed("Inventory closed"); }
+    public void Hide() { m_visible = false; MessageHud.Printed("Inventory closed"); }
 }
 
 public class Menu : MonoBehaviour

@@ -30,8 +30,6 @@ namespace UnityEngine
                         if (component) yield return component;
         }
 
-        public static IEnumerable<GameObject> AllGameObjects() { return Objects.Where(o => o).ToArray(); }
-
         /// <summary>Sends a message by name, private methods included, as the engine does.</summary>
         internal static void Send(Component target, string message, params object[] arguments)
         {
@@ -189,7 +187,6 @@ namespace UnityEngine
             foreach (EventType pass in GUI.Passes())
             {
                 Event.current = new Event { type = pass };
-                GUI.BeginPass();
                 foreach (MonoBehaviour behaviour in Runnable()) if (behaviour.isActiveAndEnabled) Send(behaviour, "OnGUI");
             }
             GUI.EndFrame();
@@ -207,13 +204,6 @@ namespace UnityEngine
             Camera.current = null;
         }
 
-        /// <summary>Sends OnApplicationFocus to every behaviour, as the engine does on a focus change.</summary>
-        public static void SetFocus(bool focused)
-        {
-            Application.isFocused = focused;
-            foreach (MonoBehaviour behaviour in Runnable()) Send(behaviour, "OnApplicationFocus", focused);
-        }
-
         /// <summary>Destroys every object, for a host that starts a new world.</summary>
         public static void Reset()
         {
@@ -228,22 +218,20 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>What was drawn in one frame: the renderers and lights each camera drew, meshes
+    /// <summary>What was drawn in one frame: the renderers each camera drew, meshes
     /// drawn through Graphics, GUI labels and buttons, and the texts of active canvases.</summary>
     public sealed class FrameRecord
     {
         public readonly Dictionary<Camera, List<Renderer>> Drawn = new Dictionary<Camera, List<Renderer>>();
-        public readonly Dictionary<Camera, List<Light>> Lit = new Dictionary<Camera, List<Light>>();
         public readonly List<string> Meshes = new List<string>();
         public readonly List<string> Texts = new List<string>();
 
-        internal void Clear() { Drawn.Clear(); Lit.Clear(); Meshes.Clear(); Texts.Clear(); }
+        internal void Clear() { Drawn.Clear(); Meshes.Clear(); Texts.Clear(); }
 
         internal void RecordCamera(Camera camera)
         {
             Drawn[camera] = Engine.AllComponents().OfType<Renderer>()
                 .Where(r => r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy && (camera.cullingMask & (1 << r.gameObject.layer)) != 0).ToList();
-            Lit[camera] = Engine.AllComponents().OfType<Light>().Where(l => l.isActiveAndEnabled).ToList();
         }
 
         internal void RecordCanvases()

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8 }
+    public enum EventType { MouseUp = 1, Repaint = 7, Layout = 8 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -67,11 +67,10 @@ namespace UnityEngine
         internal static IEnumerable<EventType> Passes()
         {
             yield return EventType.Layout;
-            if (_click.HasValue) { yield return EventType.MouseDown; yield return EventType.MouseUp; }
+            if (_click.HasValue) yield return EventType.MouseUp;
             yield return EventType.Repaint;
         }
 
-        internal static void BeginPass() { }
         internal static void EndFrame() { _click = null; _clickTaken = false; }
 
         private static Rect OnScreen(Rect position)
