@@ -222,7 +222,7 @@ internal sealed class DismantlePreview : IDisposable {
 		// Drawing happens only on Repaint so layout and input events do not draw the badges twice.
 		if (!camera || Event.current.type != EventType.Repaint) return;
 		DrawPlacementUI(camera);
-		if (!target || string.IsNullOrEmpty(text)) return;
+		if ((!target && !faulted) || string.IsNullOrEmpty(text)) return;
 		DrawBadge(camera, removalAnchor, text, affectedCount is > 0 ? new Color(1f, .45f, .35f) : affectedCount == 0 ? new Color(.6f, 1f, .6f) : Color.white,
 			string.IsNullOrEmpty(placementText) ? 0f : 54f, ref style, warningContent, ref layoutText, ref layoutWidth, ref layoutHeight, ref warningRect);
 	}
