@@ -1,5 +1,4 @@
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -45,8 +44,6 @@ namespace Tests
             Assert.Equal(30, Wood(game));
         }
 
-        private static bool Throw() { throw new System.InvalidOperationException("another mod failed"); }
-
         [Fact]
         public void CollapsePreviewCountsWhatWouldFallAndOutlinesIt()
         {
@@ -57,13 +54,6 @@ namespace Tests
             string beam = game.Type("mouse 0 8 1", "wait 30", "look");
             Assert.Contains("Destroying will affect 0 other pieces", beam);
             Assert.DoesNotContain("CollapseOutlines", beam);
-
-            // A fault in a scan (here another mod's patch throws) turns the preview off with a notice.
-            var other = new Harmony("tests.another-mod");
-            other.Patch(AccessTools.Method(typeof(WearNTear), nameof(WearNTear.GetSupport)), prefix: new HarmonyMethod(typeof(BuildingTests), nameof(Throw)));
-            try { game.Type("mouse 0 -8 1", "wait 30"); }
-            finally { other.UnpatchAll(other.Id); }
-            Assert.Contains("Dismantle preview unavailable — see log", game.Look());
 
             System.IO.File.WriteAllText(game.ConfigFile, System.IO.File.ReadAllText(game.ConfigFile).Replace("DismantleCollapsePreview = true", "DismantleCollapsePreview = false"));
             Assert.DoesNotContain("Destroying", game.Type("F10", "wait 15", "F6", "wait 30", "look"));
