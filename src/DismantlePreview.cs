@@ -100,7 +100,7 @@ internal sealed class DismantlePreview : IDisposable {
 		// any scan.
 		if (!target.m_supports) { affectedCount = 0; text = "Destroying will affect 0 other pieces"; yield break; }
 		var graph = new CollapseForecast(); Add(target, graph);
-		var poses = new List<Vector3>(); var rotations = new List<Quaternion>(); var positions = new List<Vector3>(MaxContacts); var below = new List<int>(MaxContacts);
+		var poses = new List<Vector3>(); var rotations = new List<Quaternion>(); var directions = new List<Vector3>(MaxContacts); var below = new List<int>(MaxContacts);
 		var seen = new HashSet<Collider>(); int mask = (int)Mask.GetValue(null), terrain = LayerMask.NameToLayer("terrain");
 		for (int i = 0; i < pieces.Count; i++) {
 			var current = pieces[i];
@@ -108,10 +108,10 @@ internal sealed class DismantlePreview : IDisposable {
 			// is left as "checking".
 			if (!current) { text = "Remove: checking…"; affectedCount = null; yield break; }
 			poses.Add(current.transform.position); rotations.Add(current.transform.rotation);
-			var current_zNetView = current.GetComponent<ZNetView>();
+			var netView = current.GetComponent<ZNetView>();
 			// Pieces with no valid network view, or outside the active area, are treated as fixed
 			// at their maximum support. Their live support value is not read.
-			var inactive = !current_zNetView || !current_zNetView.IsValid() || (ZNetScene.instance && ZNetScene.instance.OutsideActiveArea(current.transform.position));
+			var inactive = !netView || !netView.IsValid() || (ZNetScene.instance && ZNetScene.instance.OutsideActiveArea(current.transform.position));
 			var node = graph.Nodes[i];
 			MaterialProperties(current, out node.Maximum, out node.Minimum, out var horizontal, out var vertical);
 			node.CanCollapse = current.m_noSupportWear && !inactive; node.Fixed = !current.m_noSupportWear || inactive;
@@ -125,7 +125,7 @@ internal sealed class DismantlePreview : IDisposable {
 			if (BoundsField.GetValue(current) == null || CollidersField.GetValue(current) == null || ((System.Collections.ICollection)BoundsField.GetValue(current)).Count == 0) Setup(current);
 			var bounds = BoundsField.GetValue(current) as System.Collections.IEnumerable; var colliders = CollidersField.GetValue(current) as Collider[];
 			if (bounds == null || colliders == null) { Incomplete("missing collision geometry"); continue; }
-			var center = COM(current); positions.Clear(); below.Clear(); seen.Clear();
+			var center = COM(current); directions.Clear(); below.Clear(); seen.Clear();
 			foreach (var b in bounds) {
 				int count = Physics.OverlapBoxNonAlloc((Vector3)BoundPos.GetValue(b), (Vector3)BoundSize.GetValue(b), overlaps, (Quaternion)BoundRot.GetValue(b), mask);
 				// A full buffer means some overlaps may have been dropped, so the result is marked
@@ -170,7 +170,7 @@ internal sealed class DismantlePreview : IDisposable {
 					// Only contacts below the centre, with y cleared, are candidates for the
 					// pairing pass below. The edge index is kept so a pair can refer back to its
 					// edge.
-					if (!lower) continue; direction.y = 0f; below.Add(edgeIndex); positions.Add(direction);
+					if (!lower) continue; direction.y = 0f; below.Add(edgeIndex); directions.Add(direction);
 				}
 				yield return i;
 			}
@@ -179,7 +179,7 @@ internal sealed class DismantlePreview : IDisposable {
 					// Two lower contacts whose flattened directions are at least 100° apart count
 					// as bracing the piece from opposite sides. They are stored as a pair of edge
 					// indices for the solver.
-					if (Vector3.Angle(positions[a], positions[b]) >= 100f) node.Pairs.Add(new CollapseForecast.Pair { A = below[a], B = below[b] });
+					if (Vector3.Angle(directions[a], directions[b]) >= 100f) node.Pairs.Add(new CollapseForecast.Pair { A = below[a], B = below[b] });
 					yield return a;
 				}
 			}
@@ -203,12 +203,12 @@ internal sealed class DismantlePreview : IDisposable {
 		// Any limit hit during the scan hides the count entirely rather than showing a number that
 		// may be too low.
 		if (partial) { text = "Cannot calculate affected pieces"; affectedCount = null; ReportIncomplete(); yield break; }
-		int count2 = 0;
+		int affected = 0;
 		// This starts at 1 so the removed piece itself is not counted. Outlines are capped at 256,
 		// but the count keeps going past that cap.
-		for (int i = 1; i < pieces.Count; i++) if (graph.Removed[i] && !baseline[i]) { count2++; if (highlights.Count < 256) highlights.Add(VisualBounds(pieces[i])); }
+		for (int i = 1; i < pieces.Count; i++) if (graph.Removed[i] && !baseline[i]) { affected++; if (highlights.Count < 256) highlights.Add(VisualBounds(pieces[i])); }
 		meshDirty = true;
-		affectedCount = count2; text = "Destroying will affect " + count2 + " other pieces";
+		affectedCount = affected; text = "Destroying will affect " + affected + " other pieces";
 	}
 	private bool IsPlacementGhost(Transform t) => ignoredGhost && (t == ignoredGhost || t.IsChildOf(ignoredGhost));
 	private static Bounds VisualBounds(WearNTear p) {
@@ -323,9 +323,9 @@ internal sealed class DismantlePreview : IDisposable {
 			var ghost = GhostField.GetValue(player) as GameObject;
 			if (!ghost || !ghost.activeInHierarchy) { ClearPlacement(); return; }
 			placementDisplayGhost = ghost; ignoredGhost = ghost.transform;
-			// Any placement status other than 0 means the game already refuses the placement, so
-			// no support check runs.
-			if (Convert.ToInt32(StatusField.GetValue(player)) != 0) {
+			// Any placement status other than Valid means the game already refuses the placement,
+			// so no support check runs.
+			if (Convert.ToInt32(StatusField.GetValue(player)) != (int)Player.PlacementStatus.Valid) {
 				placementWork?.Dispose(); placementWork = null; placementGhost = null;
 				placementText = "Build: blocked"; placementColor = new Color(1f, .75f, .3f); return;
 			}
@@ -381,10 +381,10 @@ internal sealed class DismantlePreview : IDisposable {
 				var piece = n.GetComponentInParent<WearNTear>();
 				if (n.gameObject.layer == terrain || !piece) { grounded = true; continue; }
 				if (!piece.m_supports) continue;
-				var current_zNetView = piece.GetComponent<ZNetView>();
+				var netView = piece.GetComponent<ZNetView>();
 				float support = 0;
-				if (!current_zNetView || !current_zNetView.IsValid() || (ZNetScene.instance && ZNetScene.instance.OutsideActiveArea(piece.transform.position))) {
-					MaterialProperties(piece, out var pieceMaximum, out var pieceMinimum, out var pieceHorizontal, out var pieceVertical);
+				if (!netView || !netView.IsValid() || (ZNetScene.instance && ZNetScene.instance.OutsideActiveArea(piece.transform.position))) {
+					MaterialProperties(piece, out var pieceMaximum, out _, out _, out _);
 					support = pieceMaximum;
 				} else support = Support(piece);
 				var neighborCenter = COM(piece); var diff = Vector3.Distance(center, neighborCenter) + 0.1f;
