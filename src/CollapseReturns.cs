@@ -135,8 +135,8 @@ namespace ValheimBuildCamera
                             if (!other || other == removed || !other.m_noSupportWear || !Neighbours.Add(other))
                                 continue;
 
-                            var visual = other.GetComponent<ZNetView>();
-                            if (!visual || !visual.IsValid()) continue;
+                            var net = other.GetComponent<ZNetView>();
+                            if (!net || !net.IsValid()) continue;
                             // Untracked neighbours already below their minimum
                             // support are left to the native evaluation.
                             if (!Pending.ContainsKey(other) && Support(other) < Minimum(other)) continue;
