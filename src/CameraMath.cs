@@ -168,7 +168,7 @@ namespace ValheimBuildCamera
         {
             if (float.IsNaN(target) || float.IsInfinity(target) ||
                 float.IsNaN(dt) || float.IsInfinity(dt) || dt <= 0) return;
-            dt = (float)Math.Min(dt, 0.1);
+            dt = Math.Min(dt, 0.1f);
 
             // Takes the shortest way round. Example: angle 350 and target 10 give delta -340,
             // which becomes +20, so the target becomes 370.
@@ -215,8 +215,8 @@ namespace ValheimBuildCamera
             if (!keyboardAllowed) CancelPending();
             // A keyboard press fires on a later frame than the one it was seen on. Repeated calls
             // in the same frame cannot fire it.
-            bool releasedKeyboard = HasPendingKeyboard && frame > _keyboardFrame;
-            if ((chord && controllerAllowed) || releasedKeyboard)
+            bool keyboardDue = HasPendingKeyboard && frame > _keyboardFrame;
+            if ((chord && controllerAllowed) || keyboardDue)
             {
                 CancelPending();
                 return true;

@@ -374,9 +374,9 @@ namespace ValheimBuildCamera
         public bool Step(bool allowed, bool keyDown, bool chord)
         {
             if (!allowed) { armed = false; return false; }
-            bool chordRelease = chord && armed;
+            bool chordPressed = chord && armed;
             armed = !chord;
-            return keyDown || chordRelease;
+            return keyDown || chordPressed;
         }
 
         public void Reset() { armed = false; }
