@@ -80,8 +80,8 @@ namespace ValheimBuildCamera
             {
                 // The steeper measured axis wins, with ties going to X. Without a measured
                 // incline, only a pole longer in X than in Z runs along X.
-                bool x0 = incline ? (riseX && (!riseZ || Math.Abs(rx) >= Math.Abs(rz))) : (isPole && x > z);
-                float run = x0 ? x : z, rise = x0 ? rx : rz, thickness = x0 ? meshX : meshZ;
+                bool alongX = incline ? (riseX && (!riseZ || Math.Abs(rx) >= Math.Abs(rz))) : (isPole && x > z);
+                float run = alongX ? x : z, rise = alongX ? rx : rz, thickness = alongX ? meshX : meshZ;
                 // A thin opening with no measured rise, such as a ladder, is treated as upright.
                 if (isOpening && thickness < meshY * 0.12f && !incline) return Wall(x, y, z);
                 if (Math.Abs(rise) < 0.05f)
@@ -89,15 +89,15 @@ namespace ValheimBuildCamera
                     // When no rise is measured, the name supplies it: "26" gives half the run,
                     // "45" gives the full run, and otherwise the full height y is used. A run of 2
                     // with "26" gives a rise of 1.
-                    float sign = Has(name, "26") ? .5f : (Has(name, "45") ? 1f : 0);
-                    rise = sign > 0 ? run * sign : y;
+                    float ratio = Has(name, "26") ? .5f : (Has(name, "45") ? 1f : 0);
+                    rise = ratio > 0 ? run * ratio : y;
                 }
                 // The sign keeps descending slopes pointing downhill, while the vector's Y always
                 // holds the rise's magnitude.
                 float direction = rise < 0 ? -1 : 1;
                 return new GridBasis(
-                    x0 ? new GridVector(0, 0, z) : new GridVector(x, 0, 0),
-                    x0 ? new GridVector(direction * run, Math.Abs(rise), 0) : new GridVector(0, Math.Abs(rise), direction * run),
+                    alongX ? new GridVector(0, 0, z) : new GridVector(x, 0, 0),
+                    alongX ? new GridVector(direction * run, Math.Abs(rise), 0) : new GridVector(0, Math.Abs(rise), direction * run),
                     isOpening ? "Stairs" : (isRoof ? "Roof slope" : "Incline"),
                     "Length");
             }
