@@ -26,7 +26,7 @@ internal sealed class CollapseForecast
         Removed = new bool[n];
         var values = new float[n];
         var next = new float[n];
-        // Start at the ceiling: values only fall, because line 48 caps each node at its previous
+        // Start at the ceiling: values only fall, because each pass caps a node at its previous
         // value.
         for (int i = 0; i < n; i++) values[i] = Nodes[i].Fixed ? Nodes[i].FixedSupport : Nodes[i].Maximum;
         if (selected >= 0) Removed[selected] = true;

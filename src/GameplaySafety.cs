@@ -252,7 +252,7 @@ internal static class HotbarInputGuard
 {
     // Counts active HotkeyBar.Update calls so only reads made inside them
     // are filtered.
-    [ThreadStaticAttribute] private static int _depth;
+    [ThreadStatic] private static int _depth;
 
     [HarmonyPatch(typeof(HotkeyBar), "Update")]
     private static class GuardHotbarInput
