@@ -154,16 +154,16 @@ namespace ValheimBuildCamera
             [ThreadStatic]
             private static bool _insideTakeInputPostfix;
 
-            private static void EvaluateInput(Player __instance, ref bool __result)
+            private static void EvaluateInput(Player player, ref bool result)
             {
                 var plugin = Instance;
-                if (!plugin || !plugin.HooksEnabled || !plugin.IsLocal(__instance)) return;
+                if (!plugin || !plugin.HooksEnabled || !plugin.IsLocal(player)) return;
 
                 // Entering or leaving the camera can occur in a frame that also
                 // carries the old gamepad stick chord or dialog state. Never let
                 // that same input make the body act.
                 if (plugin._chordHeld || Time.unscaledTime < plugin._suppressUntil ||
-                    (plugin._active && (plugin.GridCapturing || UnifiedPopup.IsVisible() || IsGamePausedSafe()))) __result = false;
+                    (plugin._active && (plugin.GridCapturing || UnifiedPopup.IsVisible() || IsGamePausedSafe()))) result = false;
             }
 
             private static void Postfix(Player __instance, ref bool __result)
@@ -267,10 +267,10 @@ namespace ValheimBuildCamera
         internal bool Active => HooksEnabled && _active;
         /// <summary>
         /// The base value times the multiplier. With defaults, 25 x 2 gives 50 m. The 8 m and 5 m
-        /// arguments are the fallback values passed to CameraMath.
+        /// arguments are the lowest base values, as in the settings' ranges.
         /// </summary>
-        private float EffectiveCameraRadius => (float)CameraMath.FreeCameraRange(_radius.Value, 8f, _rangeMultiplier.Value);
-        private float EffectiveBuildReach => (float)CameraMath.FreeCameraRange(_reach.Value, 5f, _rangeMultiplier.Value);
+        private float EffectiveCameraRadius => CameraMath.FreeCameraRange(_radius.Value, 8f, _rangeMultiplier.Value);
+        private float EffectiveBuildReach => CameraMath.FreeCameraRange(_reach.Value, 5f, _rangeMultiplier.Value);
 
         internal bool IsLocal(Player player) { return player && player == Player.m_localPlayer; }
         internal bool ControlsOwned(Player player) { return HooksEnabled && IsLocal(player) && (_active || _chordHeld || Time.unscaledTime < _suppressUntil); }
@@ -462,7 +462,7 @@ namespace ValheimBuildCamera
                 DrawGridPreview();
                 UpdateGridUI();
                 if (!_hidePlayer.Value) RestoreRenderers();
-                else if (_hidePlayer.Value && Time.unscaledTime >= _nextRendererScan) { HideRenderers(); _nextRendererScan = Time.unscaledTime + .25f; }
+                else if (Time.unscaledTime >= _nextRendererScan) { HideRenderers(); _nextRendererScan = Time.unscaledTime + .25f; }
             }
             catch (Exception error) { Fail(error); }
         }
@@ -705,13 +705,10 @@ namespace ValheimBuildCamera
             // instead of drifting along the tilted view axis. Vertical stays
             // absolute world up/down.
             var move = CameraMath.ViewRelativeMovement(_yaw, panel ? 0f : _pitch, side, vertical, forward);
-            float worldX = move.X;
-            float worldY = move.Y;
-            float worldZ = move.Z;
             // The combined world vector is normalised again, so diagonal movement is no faster
             // than straight movement.
-            CameraMath.NormalizeInput(ref worldX, ref worldY, ref worldZ);
-            _position += new Vector3(worldX, worldY, worldZ) * speed * seconds;
+            CameraMath.NormalizeInput(ref move.X, ref move.Y, ref move.Z);
+            _position += new Vector3(move.X, move.Y, move.Z) * speed * seconds;
             ClampCameraPosition();
         }
 
@@ -721,9 +718,8 @@ namespace ValheimBuildCamera
             // body's current position.
             Vector3 focus = _bodyOrigin + Vector3.up;
             Vector3 offset = _position - focus;
-            float x = offset.x, y = offset.y, z = offset.z;
-            CameraMath.ClampToSphere(ref x, ref y, ref z, EffectiveCameraRadius);
-            _position = focus + new Vector3(x, y, z);
+            CameraMath.ClampToSphere(ref offset.x, ref offset.y, ref offset.z, EffectiveCameraRadius);
+            _position = focus + offset;
         }
 
         internal void ApplyPose()
